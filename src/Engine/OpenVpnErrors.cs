@@ -3,26 +3,6 @@ using System;
 namespace IxteNor.Engine
 {
     /// <summary>
-    /// Why an OpenVPN connection failed.
-    /// </summary>
-    public enum VpnFailureKind
-    {
-        None,
-        WrongCredentials,
-        DnsFailure,
-        ServerUnreachable,
-        CryptoMismatch,
-        CertError,
-        TlsError,
-        AdapterInUse,
-        AdapterFailed,
-        NeedAdmin,
-        ConfigError,
-        OtherFatal,
-        Unknown
-    }
-
-    /// <summary>
     /// A classified connection failure plus the log line that proved it.
     /// </summary>
     public sealed class VpnFailure
