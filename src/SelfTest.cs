@@ -319,7 +319,7 @@ namespace IxteNor
         /// Under UAC this is true only for an elevated token, not for every member of
         /// Administrators.
         /// </summary>
-        private static bool IsElevated()
+        internal static bool IsElevated()
         {
             try
             {

@@ -23,8 +23,9 @@ namespace IxteNor.Tests
 
         public static int Run(string file, string args)
         {
-            using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false }))
+            using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true }))
             {
+                p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
                 return p.ExitCode;
             }
