@@ -36,12 +36,21 @@ namespace IxteNor
         private readonly Button _about = new Button();
         private readonly Button _reset = new Button();
         private readonly Label _status = new Label();
-        private readonly Label _address = new Label();
+        /// <summary>
+        /// Under the status: the address when connected, the report's path after AdapterFailed.
+        /// </summary>
+        private readonly Label _info = new Label();
 
         /// <summary>
         /// The connect in progress or up, null when idle. Only the UI thread sets it.
         /// </summary>
         private Attempt _attempt;
+
+        /// <summary>
+        /// What Details shows once an attempt is over: its failure (null for none) and its session.
+        /// </summary>
+        private VpnFailure _lastFailure;
+        private VpnSession _lastSession;
 
         /// <summary>
         /// One press of Connect, from the launch until the engine is gone.
@@ -94,14 +103,17 @@ namespace IxteNor
             _status.Text = Strings.StIdle;
             _status.Name = "status";
             Add(layout, _status);
-            _address.Name = "address";
-            Add(layout, _address);
+            _info.Name = "info";
+            Add(layout, _info);
 
             FlowLayoutPanel more = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Margin = new Padding(0, 10, 0, 0) };
             _details.Text = Strings.ButtonDetails;
+            _details.Name = "details";
             _about.Text = Strings.ButtonAbout;
+            _about.Name = "about";
             _reset.Text = Strings.ButtonReset;
-            foreach (Button b in new[] { _details, _about, _reset }) { b.AutoSize = true; b.Enabled = false; more.Controls.Add(b); }
+            _reset.Name = "reset";
+            foreach (Button b in new[] { _details, _about, _reset }) { b.AutoSize = true; more.Controls.Add(b); }
             Add(layout, more);
             Add(layout, new Label { Text = Strings.FooterCredit, ForeColor = Color.Gray, Margin = new Padding(3, 12, 3, 0) });
 
@@ -111,6 +123,9 @@ namespace IxteNor
             _remember.CheckedChanged += (s, e) => SaveUsername();
             _showPassword.CheckedChanged += (s, e) => _password.PasswordChar = _showPassword.Checked ? '\0' : '●';
             _connect.Click += (s, e) => ConnectClicked();
+            _details.Click += (s, e) => Show(Strings.TitleDetails, TechnicalText(), false);
+            _about.Click += (s, e) => Show(Strings.TitleAbout, AboutText(), true);
+            _reset.Click += (s, e) => ResetClicked();
             AcceptButton = _connect;
         }
 
@@ -158,7 +173,7 @@ namespace IxteNor
             Attempt a = new Attempt();
             _attempt = a;
             _status.Text = Strings.StLaunching;
-            _address.Text = "";
+            _info.Text = "";
             _connect.Text = Strings.ButtonCancel;
             new Thread(() => Run(a, user, password)) { IsBackground = true, Name = "connect" }.Start();
         }
@@ -283,7 +298,7 @@ namespace IxteNor
                 return;
             }
             _status.Text = Strings.ForState(state);
-            _address.Text = state == VpnState.Connected ? Strings.IpPrefix + session.AssignedIp : "";
+            _info.Text = state == VpnState.Connected ? Strings.IpPrefix + session.AssignedIp : "";
             _connect.Text = state == VpnState.Connected ? Strings.ButtonDisconnect : Strings.ButtonCancel;
         }
 
@@ -294,7 +309,7 @@ namespace IxteNor
         {
             a.Stopping = true;
             _status.Text = Strings.StDisconnecting;
-            _address.Text = "";
+            _info.Text = "";
             _connect.Enabled = false;
             new Thread(() => { StopEngine(a); Post(() => Finish(a, null)); }) { IsBackground = true }.Start();
         }
@@ -308,9 +323,18 @@ namespace IxteNor
             _attempt = null;
             _connect.Text = Strings.ButtonConnect;
             _connect.Enabled = true;
-            _address.Text = "";
+            _info.Text = "";
             _status.Text = failure == null ? Strings.StStopped : Strings.StFailed;
+            _lastFailure = failure;
+            _lastSession = a.Session;
             if (failure == null) { return; }
+            // ErrAdapterFailed tells the user this report is on the desktop.
+            if (failure.Kind == VpnFailureKind.AdapterFailed)
+            {
+                string report = SaveReport();
+                // The mark keeps a path that starts with '/' reading left to right.
+                if (report != null) { _info.Text = Strings.ReportSavedHint + "\n\u200E" + report; }
+            }
             Say(this, Strings.For(failure.Kind),
                 failure.Kind == VpnFailureKind.WrongCredentials ? Strings.TitleWrongCredentials : Strings.TitleError,
                 MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -381,6 +405,107 @@ namespace IxteNor
                 using (StreamReader reader = new StreamReader(fs)) { return reader.ReadToEnd(); }
             }
             catch (Exception) { return ""; }
+        }
+
+        // ------------------------------------------------------------------ details, about, reset
+
+        private void Show(string title, string text, bool rightToLeft)
+        {
+            using (TextDialog dialog = new TextDialog(title, text, rightToLeft)) { dialog.ShowDialog(this); }
+        }
+
+        /// <summary>
+        /// The technical text for Details and for the AdapterFailed report.
+        /// </summary>
+        private string TechnicalText()
+        {
+            string root;
+            try { root = EngineHost.ChooseRoot(); }
+            catch (Exception ex) { root = "(" + ex.Message + ")"; }
+            VpnSession session = _attempt != null && _attempt.Session != null ? _attempt.Session : _lastSession;
+            StringBuilder sb = new StringBuilder();
+            sb.AppendLine(Strings.ProductName + " — " + Strings.TitleDetails);
+            sb.AppendLine("time      : " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+            sb.AppendLine("version   : " + Application.ProductVersion);
+            sb.AppendLine("folder    : " + root);
+            sb.AppendLine("failure   : " + (_lastFailure == null ? "none" : _lastFailure.Kind.ToString()));
+            sb.AppendLine("evidence  : " + (_lastFailure == null ? "" : _lastFailure.Evidence));
+            sb.AppendLine("wintun    : " + (Wintun.IsPresent() ? "adapter present" : "no adapter"));
+            sb.AppendLine("tap       : " + TapAdapter.Describe());
+            sb.AppendLine();
+            sb.AppendLine("engine log (tail):");
+            sb.AppendLine(session == null ? "(no session)" : session.LogTail(80));
+            string trace = ReadShared(Path.Combine(root, TapAdapter.TraceFile));
+            if (trace.Length > 0)
+            {
+                sb.AppendLine(TapAdapter.TraceFile + ":");
+                sb.AppendLine(trace);
+            }
+            return sb.ToString();
+        }
+
+        private static string AboutText()
+        {
+            return Strings.AppName + "\n" + Strings.ProductName + " " + Application.ProductVersion + "\n" + Strings.OrgName +
+                   "\n\n" + Strings.AboutGpl + "\n\n" + Strings.AboutRights + "\n" + Strings.AboutSupport +
+                   "\n\n" + Strings.FooterCredit;
+        }
+
+        /// <summary>
+        /// Saves the technical text on the desktop; null when it cannot be written.
+        /// </summary>
+        private string SaveReport()
+        {
+            try
+            {
+                string desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+                Directory.CreateDirectory(desktop);
+                string path = Path.Combine(desktop, Strings.ProductName + "-report-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".txt");
+                File.WriteAllText(path, TechnicalText(), new UTF8Encoding(true));
+                return path;
+            }
+            catch (Exception) { return null; }
+        }
+
+        /// <summary>
+        /// Stops any connection, removes the adapter and deletes the folder with its settings,
+        /// then puts the window back as it was at the first start.
+        /// </summary>
+        private void ResetClicked()
+        {
+            if (_attempt != null && Say(this, Strings.ResetWhileActive, Strings.ResetTitle,
+                    MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) { return; }
+            if (Say(this, Strings.ConfirmReset, Strings.ResetTitle,
+                    MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) { return; }
+
+            Attempt a = _attempt;
+            _attempt = null;
+            if (a != null) { a.Stopping = true; }
+            // Cleared before the folder goes, as unticking touches the settings in it.
+            _username.Text = _password.Text = "";
+            _remember.Checked = _showPassword.Checked = false;
+            _lastFailure = null;
+            _lastSession = null;
+            _status.Text = Strings.StResetting;
+            _info.Text = "";
+            _connect.Text = Strings.ButtonConnect;
+            _connect.Enabled = _reset.Enabled = false;
+            new Thread(() =>
+            {
+                if (a != null) { StopEngine(a); }
+                try
+                {
+                    string root = EngineHost.ChooseRoot();
+                    TapAdapter.Remove(root);
+                    Directory.Delete(root, true);
+                }
+                catch (Exception) { }
+                Post(() =>
+                {
+                    _connect.Enabled = _reset.Enabled = true;
+                    _status.Text = Strings.StResetDone;
+                });
+            }) { IsBackground = true }.Start();
         }
 
         // ------------------------------------------------------------------ settings

@@ -5,6 +5,7 @@
 #include <linux/if_tun.h>
 #include <net/if.h>
 #include <stdint.h>
+#include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <sys/ioctl.h>
@@ -55,7 +56,10 @@ void *WintunOpenAdapter(const uint16_t *name)
 {
     char n[IFNAMSIZ];
     if (!ascii(name, n)) { errno = 87; return NULL; }
-    if (if_nametoindex(n) == 0) { errno = 2; return NULL; } /* ERROR_FILE_NOT_FOUND */
+    /* Only a tun interface is a Wintun adapter. */
+    char flags[64 + IFNAMSIZ];
+    snprintf(flags, sizeof flags, "/sys/class/net/%s/tun_flags", n);
+    if (access(flags, F_OK) != 0) { errno = 2; return NULL; } /* ERROR_FILE_NOT_FOUND */
     return handle(n);
 }
 

@@ -34,7 +34,7 @@ namespace IxteNor.Tests
         public void ConnectShowsTheAddressAndClosingAsksFirst()
         {
             Connect();
-            Assert.StartsWith(Strings.IpPrefix + "10.89.7.", _w.Text("address"));
+            Assert.StartsWith(Strings.IpPrefix + "10.89.7.", _w.Text("info"));
             Assert.Equal(Strings.ButtonDisconnect, _w.Text("connect"));
             Assert.True(EngineRuns());
 
@@ -54,7 +54,7 @@ namespace IxteNor.Tests
             _w.Click("connect");
             _w.WaitFor("status", Strings.StStopped);
             Assert.Equal(Strings.ButtonConnect, _w.Text("connect"));
-            Assert.Equal("", _w.Text("address"));
+            Assert.Equal("", _w.Text("info"));
             Assert.True(EngineEnds());
         }
 
@@ -78,6 +78,55 @@ namespace IxteNor.Tests
             Assert.Equal(Strings.StIdle, _w.Text("status"));
             Assert.Equal(Strings.ButtonConnect, _w.Text("connect"));
             Assert.True(EngineEnds());
+        }
+
+        [Fact]
+        public void DetailsHoldTheFailureAndTheLog()
+        {
+            StandIn.Server(true);
+            SignIn("student1", "not-the-password");
+            _w.Answer(Strings.TitleWrongCredentials, DialogResult.OK);
+            _w.Click("details");
+            string text = _w.Dialog(Strings.TitleDetails);
+            Assert.Contains("failure   : WrongCredentials", text);
+            Assert.Contains("AUTH_FAILED", text);
+            Assert.Contains("credentials sent to engine", text);
+            Assert.Contains("folder    : " + EngineHost.ChooseRoot(), text);
+        }
+
+        [Fact]
+        public void ResetRemovesTheFolderAndTheAdapter()
+        {
+            Connect();
+            _w.Click("reset");
+            Assert.Equal(Strings.ResetWhileActive, _w.Answer(Strings.ResetTitle, DialogResult.Yes));
+            Assert.Equal(Strings.ConfirmReset, _w.Answer(Strings.ResetTitle, DialogResult.Yes));
+            _w.WaitFor("status", Strings.StResetDone);
+            Assert.True(EngineEnds());
+            Assert.False(Directory.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), EngineHost.FolderName)));
+            Assert.NotEqual(0, StandIn.Run("ip", "link show ZENNODEX-VPN"));
+            Assert.Equal("", _w.Text("username"));
+        }
+
+        [Fact]
+        public void AdapterFailedSavesTheReportOnTheDesktop()
+        {
+            // A device of another kind holds the adapter's name, so neither Wintun nor tapctl
+            // can make it.
+            StandIn.Run("ip", "link del ZENNODEX-VPN");
+            Assert.Equal(0, StandIn.Run("ip", "link add ZENNODEX-VPN type veth peer name zennodex-peer"));
+            try
+            {
+                SignIn("student1", "Sesame-2026");
+                Assert.Equal(Strings.ErrAdapterFailed, _w.Answer(Strings.TitleError, DialogResult.OK));
+                Assert.Equal(Strings.StFailed, _w.Text("status"));
+                string info = _w.Text("info");
+                Assert.StartsWith(Strings.ReportSavedHint, info);
+                string report = info.Substring(info.IndexOf('\u200E') + 1);
+                Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), Path.GetDirectoryName(report));
+                Assert.Contains("failure   : AdapterFailed", File.ReadAllText(report));
+            }
+            finally { StandIn.Run("ip", "link del ZENNODEX-VPN"); }
         }
 
         [Fact]

@@ -23,9 +23,10 @@ namespace IxteNor.Tests
 
         public static int Run(string file, string args)
         {
-            using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true }))
+            using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
             {
                 p.StandardOutput.ReadToEnd();
+                p.StandardError.ReadToEnd();
                 p.WaitForExit();
                 return p.ExitCode;
             }

@@ -56,6 +56,15 @@ namespace IxteNor.Tests
             return text;
         }
 
+        /// <summary>Closes the text dialog with this title and returns its text.</summary>
+        public string Dialog(string title)
+        {
+            Form dialog = null;
+            Until(() => (dialog = Do(() => Find(title))) != null, 10);
+            Assert.NotNull(dialog);
+            return Do(() => { string text = dialog.Controls.Find("text", true)[0].Text; dialog.Close(); return text; });
+        }
+
         public void Close() { Host.BeginInvoke((Action)(() => Form.Close())); }
 
         public void Dispose()
