@@ -71,7 +71,7 @@ namespace IxteNor
             FormBorderStyle = FormBorderStyle.FixedSingle;
             MaximizeBox = false;
             StartPosition = FormStartPosition.CenterScreen;
-            ClientSize = new Size(420, 560);
+            ClientSize = new Size(420, 500);
             Font = new Font(FontFamily.GenericSansSerif, 9.5f);
 
             // The layout itself is not mirrored; each control is right-aligned and reads right to
@@ -95,6 +95,7 @@ namespace IxteNor
             _remember.Name = "remember";
             Add(layout, _remember);
             _showPassword.Text = Strings.ShowPassword;
+            _showPassword.Name = "showPassword";
             Add(layout, _showPassword);
             _connect.Text = Strings.ButtonConnect;
             _connect.Name = "connect";

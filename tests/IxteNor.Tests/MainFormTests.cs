@@ -31,6 +31,28 @@ namespace IxteNor.Tests
         }
 
         [Fact]
+        public void StartShowsTheSignInWindow()
+        {
+            Assert.Equal(Strings.AppName, Window.Do(() => _w.Form.Text));
+            Assert.Equal(RightToLeft.Yes, Window.Do(() => _w.Form.RightToLeft));
+            string texts = Window.Do(() => Texts(_w.Form));
+            foreach (string text in new[] { Strings.OrgName, Strings.Tagline, Strings.LabelUsername, Strings.HintUsername,
+                                            Strings.LabelPassword, Strings.HintPassword, Strings.RememberUsername,
+                                            Strings.ShowPassword, Strings.ButtonConnect, Strings.ButtonDetails,
+                                            Strings.ButtonAbout, Strings.ButtonReset, Strings.StIdle, Strings.FooterCredit })
+            {
+                Assert.Contains("|" + text + "|", texts);
+            }
+        }
+
+        private static string Texts(Control parent)
+        {
+            string all = "|";
+            foreach (Control c in parent.Controls) { all += c.Text + "|" + Texts(c); }
+            return all;
+        }
+
+        [Fact]
         public void ConnectShowsTheAddressAndClosingAsksFirst()
         {
             Connect();
@@ -127,6 +149,27 @@ namespace IxteNor.Tests
                 Assert.Contains("failure   : AdapterFailed", File.ReadAllText(report));
             }
             finally { StandIn.Run("ip", "link del ZENNODEX-VPN"); }
+        }
+
+        [Fact]
+        public void ShowPasswordTogglesTheMask()
+        {
+            Window.Do(() => _w.Get<CheckBox>("showPassword").Checked = true);
+            Assert.Equal('\0', Window.Do(() => _w.Get<TextBox>("password").PasswordChar));
+            Window.Do(() => _w.Get<CheckBox>("showPassword").Checked = false);
+            Assert.NotEqual('\0', Window.Do(() => _w.Get<TextBox>("password").PasswordChar));
+        }
+
+        [Fact]
+        public void AboutShowsTheProgramsTexts()
+        {
+            _w.Click("about");
+            string text = _w.Dialog(Strings.TitleAbout).Replace("\r\n", "\n");
+            foreach (string line in new[] { Strings.AppName, Strings.ProductName + " 1.0.0", Strings.OrgName, Strings.AboutGpl,
+                                            Strings.AboutRights, Strings.AboutSupport, Strings.FooterCredit })
+            {
+                Assert.Contains(line, text);
+            }
         }
 
         [Fact]
