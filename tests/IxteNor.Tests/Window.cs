@@ -53,6 +53,8 @@ namespace IxteNor.Tests
             Assert.NotNull(box);
             string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
             Do(() => box.DialogResult = result);
+            // Mono ignores a close that comes before the modal loop has let go of the window.
+            Until(() => Do(() => !box.Visible && (Form.IsDisposed || Form.Enabled || OtherBox(box))), 10);
             return text;
         }
 
@@ -82,6 +84,12 @@ namespace IxteNor.Tests
         {
             foreach (Form f in Application.OpenForms) { if (f.Text == title) { return f; } }
             return null;
+        }
+
+        private static bool OtherBox(Form box)
+        {
+            foreach (Form f in Application.OpenForms) { if (f != box && f.Visible && f.GetType() == box.GetType()) { return true; } }
+            return false;
         }
 
         public static bool Until(Func<bool> done, int seconds)
