@@ -45,6 +45,12 @@ namespace IxteNor.Tests
             Assert.True(done(_session), "session stuck at " + _session.State);
         }
 
+        private void Connect()
+        {
+            _toClient.WriteLine(">STATE:1797,CONNECTED,SUCCESS,10.89.7.2,127.0.0.1,1194,,");
+            Until(s => s.State == VpnState.Connected);
+        }
+
         [Fact]
         public void AnswersCredentialsAndConnects()
         {
@@ -54,8 +60,7 @@ namespace IxteNor.Tests
             Until(s => s.CredentialQueries == 1);
             Assert.Equal(VpnState.Authenticating, _session.State);
 
-            _toClient.WriteLine(">STATE:1797,CONNECTED,SUCCESS,10.89.7.2,127.0.0.1,1194,,");
-            Until(s => s.State == VpnState.Connected);
+            Connect();
             Assert.Equal("10.89.7.2", _session.AssignedIp);
         }
 
@@ -81,8 +86,7 @@ namespace IxteNor.Tests
         [Fact]
         public void DropAfterConnectingIsAFailure()
         {
-            _toClient.WriteLine(">STATE:1797,CONNECTED,SUCCESS,10.89.7.2,127.0.0.1,1194,,");
-            Until(s => s.State == VpnState.Connected);
+            Connect();
             _engine.Close();
             Until(s => s.State == VpnState.Failed);
             Assert.Equal(VpnFailureKind.OtherFatal, _session.Failure.Kind);
@@ -91,8 +95,7 @@ namespace IxteNor.Tests
         [Fact]
         public void RequestedStopEndsStopped()
         {
-            _toClient.WriteLine(">STATE:1797,CONNECTED,SUCCESS,10.89.7.2,127.0.0.1,1194,,");
-            Until(s => s.State == VpnState.Connected);
+            Connect();
             _session.RequestStop();
             Assert.Equal(VpnState.Disconnecting, _session.State);
             Assert.Equal("signal SIGTERM", _fromClient.ReadLine());
