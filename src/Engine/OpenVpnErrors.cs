@@ -67,10 +67,10 @@ namespace IxteNor.Engine
         /// <param name="logText">The full OpenVPN log.</param>
         public static bool IsCleanStop(string logText)
         {
-            if (string.IsNullOrEmpty(logText)) return false;
+            // A failure line beats the phrases: a rejected login also ends in "process exiting".
+            if (string.IsNullOrEmpty(logText) || Classify(logText).Kind != VpnFailureKind.None) return false;
             string lower = logText.ToLowerInvariant();
-            // Any one phrase anywhere in the log is enough, even when failure lines are present
-            // too.
+            // Any one phrase anywhere in the log is enough.
             return lower.Contains("sigterm") ||
                    lower.Contains("process exiting") ||
                    lower.Contains("sighup") ||

@@ -76,6 +76,16 @@ namespace IxteNor.Tests
         }
 
         [Fact]
+        public void ExitAfterALoggedRejectionIsAFailure()
+        {
+            _toClient.WriteLine(">LOG:1797,,AUTH: Received control message: AUTH_FAILED");
+            _toClient.WriteLine(">LOG:1797,,SIGTERM[soft,auth-failure] received, process exiting");
+            _toClient.WriteLine(">STATE:1797,EXITING,auth-failure,,,,,");
+            Until(s => s.State == VpnState.Failed || s.State == VpnState.Stopped);
+            Assert.Equal(VpnFailureKind.WrongCredentials, _session.Failure.Kind);
+        }
+
+        [Fact]
         public void FatalLinesAreClassified()
         {
             _toClient.WriteLine(">FATAL:Cannot open TUN/TAP dev ZENNODEX-VPN: No such device");
