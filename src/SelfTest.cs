@@ -153,6 +153,8 @@ namespace IxteNor
                 Line(report, "        engine exited: " + proc.HasExited + (proc.HasExited ? " (code " + proc.ExitCode + ")" : ""));
                 Line(report, "        engine log:");
                 AppendIndented(report, ReadAll(logFile));
+                // An engine still retrying the remote would outlive the self-test.
+                try { proc.Kill(); } catch (Exception) { }
                 return Finish(report, root, problems + 1);
             }
             Line(report, "[ok]    management interface accepted the session password (port " + port + ")");
@@ -215,7 +217,8 @@ namespace IxteNor
             if (!proc.HasExited)
             {
                 Line(report, "[warn]  engine still alive after SIGTERM, killing it");
-                try { proc.Kill(); } catch (Exception) { }
+                // Kill only asks; the wait lets the check below see the exit.
+                try { proc.Kill(); proc.WaitForExit(5000); } catch (Exception) { }
             }
             try { management.Close(); } catch (Exception) { }
             try { session.Send("signal SIGTERM"); } catch (Exception) { }

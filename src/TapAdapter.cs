@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 
 namespace IxteNor
@@ -250,9 +251,13 @@ namespace IxteNor
                 psi.RedirectStandardError = true;
                 using (Process p = Process.Start(psi))
                 {
-                    string stdout = p.StandardOutput.ReadToEnd().Trim();
-                    string stderr = p.StandardError.ReadToEnd().Trim();
-                    p.WaitForExit(60000);
+                    // Both pipes are read at once so a full one cannot block the tool, and a tool
+                    // still running after 60 seconds is killed so the reads end.
+                    Task<string> stdoutRead = p.StandardOutput.ReadToEndAsync();
+                    Task<string> stderrRead = p.StandardError.ReadToEndAsync();
+                    if (!p.WaitForExit(60000)) { p.Kill(); p.WaitForExit(); }
+                    string stdout = stdoutRead.Result.Trim();
+                    string stderr = stderrRead.Result.Trim();
                     string combined = (stdout + " " + stderr).Trim();
                     // Output is capped so one tool cannot flood the trace. For example, 1200
                     // characters become the first 900 plus "...".

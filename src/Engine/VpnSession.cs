@@ -323,9 +323,9 @@ namespace IxteNor.Engine
         public void Send(string command)
         {
             // Quietly does nothing before Attach; write errors after the stream closes are
-            // swallowed.
+            // swallowed. The gate keeps a stop from writing while the reader thread answers.
             if (_writer == null || command == null) return;
-            try { _writer.WriteLine(command); } catch (Exception) { }
+            try { lock (_gate) { _writer.WriteLine(command); } } catch (Exception) { }
         }
 
         public void RequestStop()
