@@ -197,7 +197,7 @@ namespace IxteNor.Engine
                         {
                             State = VpnState.Authenticating;
                             // A query without a realm is answered as "Auth".
-                            string realm = m.Realm.Length > 0 ? m.Realm : "Auth";
+                            string realm = m.Realm.Length > 0 ? m.Realm : MgmtProtocol.AuthRealm;
                             if (m.NeedUsername)
                             {
                                 // With no provider an empty string is sent, so the engine rejects
