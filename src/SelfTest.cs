@@ -221,7 +221,7 @@ namespace IxteNor
                 try { proc.Kill(); proc.WaitForExit(5000); } catch (Exception) { }
             }
             try { management.Close(); } catch (Exception) { }
-            try { session.Send("signal SIGTERM"); } catch (Exception) { }
+            try { session.Send(MgmtProtocol.CmdSignalTerm()); } catch (Exception) { }
 
             // HasExited is read again after a possible Kill, so a successful kill still reports ok
             // with its exit code.
