@@ -141,20 +141,19 @@ namespace IxteNor
             }
             Line(report, "[ok]    engine started, pid " + process.Id);
 
-            Process proc = process;
             string safeReason;
             // ConnectManagement is given a check on whether the engine has exited. A null result
             // means failure, and safeReason is what the report prints for it.
-            TcpClient management = EngineHost.ConnectManagement(port, 25000, () => proc.HasExited, out safeReason);
+            TcpClient management = EngineHost.ConnectManagement(port, 25000, () => process.HasExited, out safeReason);
 
             if (management == null)
             {
                 Line(report, "[FAIL]  management port " + port + " not usable: " + safeReason);
-                Line(report, "        engine exited: " + proc.HasExited + (proc.HasExited ? " (code " + proc.ExitCode + ")" : ""));
+                Line(report, "        engine exited: " + process.HasExited + (process.HasExited ? " (code " + process.ExitCode + ")" : ""));
                 Line(report, "        engine log:");
                 AppendIndented(report, ReadAll(logFile));
                 // An engine still retrying the remote would outlive the self-test.
-                try { proc.Kill(); } catch (Exception) { }
+                try { process.Kill(); } catch (Exception) { }
                 return Finish(report, root, problems + 1);
             }
             Line(report, "[ok]    management interface accepted the session password (port " + port + ")");
@@ -174,7 +173,7 @@ namespace IxteNor
                 // An engine that exits before asking for credentials does not end the wait early.
                 // The loop then runs until the deadline.
                 if (session.State == VpnState.Failed || session.State == VpnState.Stopped ||
-                    (proc.HasExited && session.CredentialQueries > 0)) { break; }
+                    (process.HasExited && session.CredentialQueries > 0)) { break; }
                 Thread.Sleep(200);
             }
             // Elapsed time is worked out from the time remaining. For example, 12.7 s left
@@ -213,19 +212,19 @@ namespace IxteNor
             // The engine gets up to 15 seconds to exit after the stop request before it is killed.
             // A failed Kill is ignored and caught by the check below.
             deadline = DateTime.UtcNow.AddSeconds(15);
-            while (!proc.HasExited && DateTime.UtcNow < deadline) { Thread.Sleep(150); }
-            if (!proc.HasExited)
+            while (!process.HasExited && DateTime.UtcNow < deadline) { Thread.Sleep(150); }
+            if (!process.HasExited)
             {
                 Line(report, "[warn]  engine still alive after SIGTERM, killing it");
                 // Kill only asks; the wait lets the check below see the exit.
-                try { proc.Kill(); proc.WaitForExit(5000); } catch (Exception) { }
+                try { process.Kill(); process.WaitForExit(5000); } catch (Exception) { }
             }
             try { management.Close(); } catch (Exception) { }
             try { session.Send(MgmtProtocol.CmdSignalTerm()); } catch (Exception) { }
 
             // HasExited is read again after a possible Kill, so a successful kill still reports ok
             // with its exit code.
-            if (proc.HasExited) { Line(report, "[ok]    engine stopped (exit code " + proc.ExitCode + ")"); }
+            if (process.HasExited) { Line(report, "[ok]    engine stopped (exit code " + process.ExitCode + ")"); }
             else { Line(report, "[FAIL]  engine could not be stopped"); problems++; }
 
             Line(report, "");
