@@ -185,10 +185,8 @@ namespace IxteNor
                             using (RegistryKey k = cls.OpenSubKey(sub))
                             {
                                 if (k == null) { continue; }
-                                object cidObj = k.GetValue("ComponentId");
-                                object guidObj = k.GetValue("NetCfgInstanceId");
-                                string cid = cidObj as string;
-                                string guid = guidObj as string;
+                                string cid = k.GetValue("ComponentId") as string;
+                                string guid = k.GetValue("NetCfgInstanceId") as string;
                                 // Entries lacking either value are skipped without a trace line.
                                 if (cid == null || guid == null) { continue; }
                                 // Only TAP class = tap0901 (current), tap0801 (old), or our own hardware ID.
